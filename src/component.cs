@@ -357,7 +357,7 @@ namespace Qualevex.Component
 
         public virtual int save_config(string path, out int success)
         {
-            // success is left at 0 even on failure; the -1 return is the only failure signal.
+            // success is -1 on failure, as in load_config, beside the -1 return.
             success = 0;
 
             try
@@ -385,6 +385,7 @@ namespace Qualevex.Component
             catch (System.Exception e)
             {
                 this.log_msg("save_config : " + e.Message);
+                success = -1;
                 return -1;
             }
 
@@ -405,7 +406,7 @@ namespace Qualevex.Component
             {
                 success = 0;
 
-                // Cleared on entry, but no line here sets it true again.
+                // Cleared on entry and set again once every required value has loaded.
                 _configured = false;
 
                 if (path == "") 
@@ -446,6 +447,7 @@ namespace Qualevex.Component
 				{
 					throw new System.Exception("No task loop freq specified in CFG file. Add a FREQ = val to config");
 				}
+				_configured = true;
 			}
 			catch (System.Exception e)
 			{
