@@ -138,10 +138,12 @@ namespace Qualevex.Component
             bool rv = true;
             try
             {
-                // Old clients are removed first so a reset drops the supervisor and log server
-                // links before reconnecting under the names now loaded from the configuration.
-                remove_iclient(_supervisor_name);
-                remove_iclient(_logserver_name);
+                // Old clients are removed first, under whatever names they were added, so a reset
+                // drops the supervisor and log server links before reconnecting under the names now
+                // loaded from the configuration.
+                foreach (ComponentIF old in new List<ComponentIF>(_iclients.Values))
+                    if (old is SupervisorIF || old is LogServerIF)
+                        remove_iclient(old.IFName);
 
                 add_iclient(new SupervisorIF(_supervisor_name));
                 add_iclient(new LogServerIF(_logserver_name));
@@ -191,8 +193,8 @@ namespace Qualevex.Component
 		}
 
         /// <summary>
-        /// Any failure to build or run the component is swallowed here, so the caller gets no sign
-        /// of it.
+        /// Any failure to build or run the component is written to standard error and not thrown on,
+        /// since each component may run on a thread of its own.
         /// </summary>
         public static void main<T>( List<string> pl ) where T : Component, new()
 		{
@@ -201,8 +203,9 @@ namespace Qualevex.Component
                 T my_component = factory<T>(pl);
 				my_component.main();
 			}
-			catch
+			catch (System.Exception e)
 			{
+				Console.Error.WriteLine("Component.main<" + typeof(T).Name + "> failed : " + (e.InnerException ?? e).Message);
 			}
 		}
 
