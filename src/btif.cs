@@ -107,9 +107,9 @@ namespace Qualevex.BTIF
 
 		public void initialize()
 		{
-			ComponentIF name = new ComponentIF(_ifname);
-			name.initialize();
-			_udp = new UdpClient(name.Endpoint);
+			ComponentIF cif = new ComponentIF(_ifname);
+			cif.initialize();
+			_udp = new UdpClient(cif.Endpoint);
 		}
 
 		// Answers every request waiting on entry, on the calling thread, so that a request sent

@@ -40,7 +40,7 @@ namespace Qualevex.Component
 		protected ComponentIFS _iserver=null;
 		protected Syslog _log_file=null;
         protected int _priority = 0;
-        protected IComponent_ENUMS.COMPONENT_STATE _state = default(IComponent_ENUMS.COMPONENT_STATE);
+        protected IComponent_ENUMS.COMPONENT_STATE _state = IComponent_ENUMS.COMPONENT_STATE.CTSM_NOT_INITIALIZED;
 
 		protected string _supervisor_name="";
 		protected string _logserver_name = "";
@@ -75,7 +75,7 @@ namespace Qualevex.Component
 			if (cif == null)
 			{
 				// A null client is refused before it is initialized or keyed by its IFName.
-				throw new System.Exception(("Component::add_iclient : tried to add null client"));
+				throw new System.Exception("Component::add_iclient : tried to add null client");
 			}
             cif.initialize();
             // Each client waits at most 1000 ms; a second client with the same IFName replaces the
@@ -184,12 +184,9 @@ namespace Qualevex.Component
 		/// </summary>
 		public static T factory<T>(List<string> p) where T : Component , new()
 		{
-            Type my = typeof(T);
-            ConstructorInfo my_type = my.GetConstructor(new Type[] { typeof(string), typeof(string), typeof(string) });
+            ConstructorInfo constructor = typeof(T).GetConstructor(new Type[] { typeof(string), typeof(string), typeof(string) });
 
-            T my_rv = (T)my_type.Invoke(p.ToArray() );
-
-            return my_rv;
+            return (T)constructor.Invoke(p.ToArray() );
 		}
 
         /// <summary>
