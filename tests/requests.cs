@@ -1,7 +1,8 @@
 /******************************************************************************
 
-jobs.cs - each job of a Component, run through an Example started with
-Component.main<Example> on its own thread and commanded over its interface
+requests.cs - the start and each request of a Component, run through an Example
+started with Component.main<Example> on its own thread and commanded over its
+interface
 
 ****************************************************************************/
 
@@ -75,7 +76,7 @@ sealed class Running : IDisposable
 		$"# written by a test\nSUPERVISORIF = localhost:{port + 1}\nLOGSERVERIF = localhost:{port + 2}\nFREQ = {freq}\n";
 }
 
-public class Jobs
+public class Requests
 {
 	[Fact]
 	public void start_builds_from_three_arguments_and_answers()
